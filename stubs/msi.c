@@ -94,8 +94,8 @@ uint32_t MsiCloseHandle(int32_t hAny)
 /* Writes the record's text as one line of the log: the file given to MsiEnableLog, else standard output. */
 int32_t MsiProcessMessage(int32_t hInstall, uint32_t eMessageType, int32_t hRecord)
 {
-    FILE *f = logFile ? fopen(logFile, "a") : stdout;
-    if (!record(hRecord) || !f) return -1;
+    FILE *f = !record(hRecord) ? NULL : logFile ? fopen(logFile, "a") : stdout;
+    if (!f) return -1;
     wputs(record(hRecord)->fields[0], f);
     fputc('\n', f);
     if (f == stdout) fflush(f); else fclose(f);
