@@ -41,8 +41,9 @@ namespace System.Management
         // No WMI_REPOSITORY or no file: no instances.
         internal static IEnumerable<ManagementObject> InstancesOf(string className)
         {
-            string file = Path.Combine(Repository ?? "", className + ".txt");
-            if (Repository == null || !File.Exists(file))
+            string folder = Repository;
+            string file = folder == null ? null : Path.Combine(folder, className + ".txt");
+            if (!File.Exists(file))
                 return new ManagementObject[0];
             return File.ReadAllLines(file).Where(l => l.Trim().Length > 0).Select(l => new ManagementObject(className, l)).ToList();
         }
