@@ -98,8 +98,7 @@ namespace GigEPerformanceCustomActions
                 foreach (ManagementObject manObj in manClass.GetInstances())
                 {
                     string driver = (string)manObj["DriverName"];
-                    // A null "DriverName" would throw here and fail the action.
-                    if (driver.Contains("baslergevk.sys"))
+                    if (driver != null && driver.Contains("baslergevk.sys"))
                     {
                         list.Add(manObj);
                     }

@@ -27,6 +27,7 @@ namespace Tests
         {
             threshold.SetValue(null, Environment.OSVersion.Version);
             File.WriteAllLines(Path.Combine(Folder, "MSFT_NetAdapter.txt"), new[] {
+                @"PnPDeviceID=ROOT\VMS_MP\0000;InterfaceDescription=Virtual adapter without a driver name",
                 @"DriverName=\drivers\baslergevk.sys;PnPDeviceID=PCI\DEV_1533\4&1;InterfaceDescription=Port 1",
                 @"DriverName=\drivers\baslergevk.sys;PnPDeviceID=PCI\DEV_1533\4&2;InterfaceDescription=Port 2",
                 @"DriverName=\drivers\e1i68x64.sys;PnPDeviceID=PCI\DEV_15B8\4&3;InterfaceDescription=Port 3",
