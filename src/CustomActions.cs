@@ -219,10 +219,9 @@ namespace GigEPerformanceCustomActions
                     }
                     catch (System.Security.SecurityException ex)
                     {
-                        // A denied subkey stops the whole action, so adapters later in the
-                        // enumeration keep their old setting.
+                        // A denied subkey, such as "Properties", is skipped and the next one is tried.
                         session.Log(string.Format("Could not work on sub-item. Error = '{0}'", ex.Message));
-                        return ActionResult.NotExecuted;
+                        continue;
                     }
                 }
             }
