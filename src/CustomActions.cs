@@ -155,6 +155,10 @@ namespace GigEPerformanceCustomActions
                         // their new name.
                         return ActionResult.Failure;
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
 
                     ++count;
                 }
