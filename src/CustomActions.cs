@@ -201,33 +201,35 @@ namespace GigEPerformanceCustomActions
                 // Needs write access to the whole class subtree so each adapter subkey can be
                 // opened writable below; if the key is missing, the null result throws and the
                 // outer handler returns NotExecuted.
-                RegistryKey parentKeyAdapters = regKeyLocalMachine.OpenSubKey("System\\CurrentControlSet\\Control\\Class\\" + adapterClassGuid, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
-                foreach (string childKeyName in parentKeyAdapters.GetSubKeyNames())
-                {
-                    try
+                using (RegistryKey parentKeyAdapters = regKeyLocalMachine.OpenSubKey("System\\CurrentControlSet\\Control\\Class\\" + adapterClassGuid, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl))
+                    foreach (string childKeyName in parentKeyAdapters.GetSubKeyNames())
                     {
-                        RegistryKey childKeyAdapter = parentKeyAdapters.OpenSubKey(childKeyName, true);
-                        string driverName = (string) childKeyAdapter.GetValue("DriverDesc", "");
-
-                        foreach (string valueName in childKeyAdapter.GetValueNames())
+                        try
                         {
-                            // For changing this registry value, we require SET access rights.
-                            if (valueName == "ReportJumboFrames" && driverName.Contains("Basler") && (string) childKeyAdapter.GetValue(valueName, "0") == "0")
+                            using (RegistryKey childKeyAdapter = parentKeyAdapters.OpenSubKey(childKeyName, true))
                             {
-                                // Written as a string, so an adapter whose value is stored as a
-                                // number would not match the "0" string test above.
-                                childKeyAdapter.SetValue(valueName, "1");
-                                changed = true;
+                                string driverName = (string) childKeyAdapter.GetValue("DriverDesc", "");
+
+                                foreach (string valueName in childKeyAdapter.GetValueNames())
+                                {
+                                    // For changing this registry value, we require SET access rights.
+                                    if (valueName == "ReportJumboFrames" && driverName.Contains("Basler") && (string) childKeyAdapter.GetValue(valueName, "0") == "0")
+                                    {
+                                        // Written as a string, so an adapter whose value is stored as a
+                                        // number would not match the "0" string test above.
+                                        childKeyAdapter.SetValue(valueName, "1");
+                                        changed = true;
+                                    }
+                                }
                             }
                         }
+                        catch (System.Security.SecurityException ex)
+                        {
+                            // A denied subkey, such as "Properties", is skipped and the next one is tried.
+                            session.Log(string.Format("Could not work on sub-item. Error = '{0}'", ex.Message));
+                            continue;
+                        }
                     }
-                    catch (System.Security.SecurityException ex)
-                    {
-                        // A denied subkey, such as "Properties", is skipped and the next one is tried.
-                        session.Log(string.Format("Could not work on sub-item. Error = '{0}'", ex.Message));
-                        continue;
-                    }
-                }
             }
             catch (Exception ex)
             {
