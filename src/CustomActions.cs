@@ -227,7 +227,6 @@ namespace GigEPerformanceCustomActions
                         {
                             // A denied subkey, such as "Properties", is skipped and the next one is tried.
                             session.Log(string.Format("Could not work on sub-item. Error = '{0}'", ex.Message));
-                            continue;
                         }
                     }
             }
