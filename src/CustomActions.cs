@@ -107,7 +107,7 @@ namespace GigEPerformanceCustomActions
                 int count = 0;
                 foreach (var item in list)
                 {
-                    string guid = (string) item["PnPDeviceID"];
+                    string pnpDeviceId = (string) item["PnPDeviceID"];
 
                     // Giving multiple adapters different names does not seem to work.
                     // No idea why.
@@ -117,7 +117,7 @@ namespace GigEPerformanceCustomActions
                     // Quotes are stripped from the device ID so it cannot end the quoted key path
                     // early. ControlSet001 is written directly, not CurrentControlSet, so the name
                     // lands in that control set whichever one is current.
-                    string keyname = "\"HKLM\\SYSTEM\\ControlSet001\\Enum\\" + (guid ?? "").Replace("\"", "") + "\"";
+                    string keyname = "\"HKLM\\SYSTEM\\ControlSet001\\Enum\\" + (pnpDeviceId ?? "").Replace("\"", "") + "\"";
                     string regCmdline = "REG add " + keyname + " /v FriendlyName /t REG_SZ /d \"" + newName + "\" /f";
                         
                     // Instead of calling some API, we issue the command line here for increased
